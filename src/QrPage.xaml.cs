@@ -147,6 +147,8 @@ public sealed partial class QrPage : Page
         if (file is null) return;
 
         using IRandomAccessStream stream = await file.OpenAsync(FileAccessMode.ReadWrite);
+        // Saving over a larger file must not leave its old bytes after the new PNG.
+        stream.Size = 0;
         var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, stream);
 
         // The WriteableBitmap buffer is BGRA, which matches the Bgra8 format passed to the
